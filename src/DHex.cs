@@ -180,7 +180,9 @@ namespace Garroro
             // result is clamped to the 32-bit address space.
             long newCursorAddress = CursorAddress;
             long newSelectionStartAddress = SelectionRange.StartAddress;
-            long newSelectionEndAddress = SelectionRange.EndAddress;
+            // The end is taken from start and size, so an empty selection at 0 ends at -1 and not
+            // at the wrapped 0xFFFFFFFF.
+            long newSelectionEndAddress = SelectionRange.StartAddress + SelectionRange.Size - 1;
             if (moveUp)
             {
                 newCursorAddress -= offset;
@@ -233,7 +235,7 @@ namespace Garroro
             MemoryRegion selectionRange = SelectionRange;
             MemoryRegion remainingRange = SelectionRange;
             long newDataRangeStart = selectionRange.StartAddress;
-            long newDataRangeEnd = selectionRange.EndAddress;
+            long newDataRangeEnd = selectionRange.StartAddress + selectionRange.Size - 1;
 
             if (moveUp)
             {
@@ -257,10 +259,10 @@ namespace Garroro
                 if (newDataRangeEnd < 0)
                 {
                     // Nothing of the selection stays addressable, so its data is only deleted and
-                    // the selection is left null.
+                    // the selection is left empty at the cursor.
                     Delete();
                     CursorAddress = 0U;
-                    SelectionRange = null;
+                    SelectionRange = MemoryRegion.FromStartAddressAndSize(CursorAddress, 0);
                     return;
                 }
                 else
@@ -279,7 +281,7 @@ namespace Garroro
                 {
                     Delete();
                     CursorAddress = 0xFFFFFFFF;
-                    SelectionRange = null;
+                    SelectionRange = MemoryRegion.FromStartAddressAndSize(CursorAddress, 0);
                     return;
                 }
                 else
@@ -298,7 +300,9 @@ namespace Garroro
             DataBuffer movedData = new(SelectionRange, MemoryMap);
             MemoryMap.Delete(MemoryRegion.FromStartAddressAndSize(selectionRange.StartAddress, selectionRange.Size));
             SelectionRange = MemoryRegion.FromStartAndEndAddresses((uint)newDataRangeStart, (uint)newDataRangeEnd);
-            CursorAddress = (uint)newCursorAddr;
+            // The cursor may leave the address space even when the selection stays inside it, so
+            // it is clamped as in --off.
+            CursorAddress = (uint)Math.Max(Math.Min(newCursorAddr, 0xFFFFFFFF), 0);
 
             // Inserting after the delete lets source and target overlap without the moved bytes
             // being erased.
