@@ -338,9 +338,9 @@ namespace Garroro
             string data
         )
         {
-            DataBuffer texData = DataBuffer.FromAscii(data);
-            MemoryMap.Insert(CursorAddress, texData);
-            SelectionRange = MemoryRegion.FromStartAddressAndSize(CursorAddress, texData.Size);
+            DataBuffer textData = DataBuffer.FromAscii(data);
+            MemoryMap.Insert(CursorAddress, textData);
+            SelectionRange = MemoryRegion.FromStartAddressAndSize(CursorAddress, textData.Size);
             CursorAddress = SelectionRange.EndAddress + 1;
         }
 
