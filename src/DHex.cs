@@ -214,8 +214,8 @@ namespace Garroro
             {
                 // Clamping keeps the casts to uint in range, for example a start of -16 becomes 0
                 // while the end stays where it moved.
-                newSelectionStartAddress = (uint)Math.Max(Math.Min(newSelectionStartAddress, 0xFFFFFFFF), 0);
-                newSelectionEndAddress = (uint)Math.Max(Math.Min(newSelectionEndAddress, 0xFFFFFFFF), 0);
+                newSelectionStartAddress = Math.Max(Math.Min(newSelectionStartAddress, 0xFFFFFFFF), 0);
+                newSelectionEndAddress = Math.Max(Math.Min(newSelectionEndAddress, 0xFFFFFFFF), 0);
                 SelectionRange = MemoryRegion.FromStartAndEndAddresses((uint)newSelectionStartAddress, (uint)newSelectionEndAddress);
             }
         }
@@ -269,7 +269,7 @@ namespace Garroro
                 {
                     // Drop the bytes that would land below 0, e.g. start 0x10 moved up by 0x18
                     // gives newDataRangeStart -8, so the kept part begins at 0x18.
-                    remainingRange = MemoryRegion.FromStartAndEndAddresses((uint)((long)selectionRange.StartAddress - newDataRangeStart), remainingRange.EndAddress);
+                    remainingRange = MemoryRegion.FromStartAndEndAddresses((uint)(selectionRange.StartAddress - newDataRangeStart), remainingRange.EndAddress);
                     newDataRangeStart = 0;
                     newSelectionStartAddr = 0;
                     newCursorAddr = Math.Max(0, newCursorAddr);
