@@ -375,8 +375,8 @@ namespace Garroro
             // before they are narrowed by the casts below.
             ulong max = crcType switch
             {
-                "crc8" => 0xFF,
-                "crc16" => 0xFFFF,
+                "crc8" => byte.MaxValue,
+                "crc16" => ushort.MaxValue,
                 "crc32" => uint.MaxValue,
                 "crc64" => ulong.MaxValue,
                 _ => throw new Exception("Unrecognized CRC type: \"" + crcType + "\"."),
